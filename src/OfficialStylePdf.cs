@@ -15,6 +15,10 @@ namespace OBSAFEN
     public static class OfficialStylePdf
     {
         static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
+        static OfficialStylePdf()
+        {
+            if (Type.GetType("Mono.Runtime") != null) PdfSharp.Fonts.GlobalFontSettings.FontResolver = new LiberationFontResolver();
+        }
         static readonly string[] ShortBoxes = new string[] { "A", "B", "C", "G", "H", "I" };
         static readonly string[] LongBoxes = new string[] { "D", "E", "F", "J", "K", "L" };
         /// <summary>
