@@ -133,6 +133,9 @@ namespace OBSAFEN {
                 rows.Sum(t => t.Proceeds), rows.Sum(t => t.CostBasis),
                 rows.Sum(t => t.AdjustmentAmount), rows.Sum(t => t.GainLoss)
             };
+            // The last band leaves its light fill set when it has no row, so text below it is
+            // drawn in black again.
+            sb.Append("0 0 0 rg\n");
             Txt(sb, 40, 213, "PAGE SUBTOTALS", 10, true);
             Txt(sb, 310, 213, "(d) " + N(totals[0]) + "    (e) " + N(totals[1]), 8);
             Txt(sb, 310, 196, "(g) " + N(totals[2]) + "    (h) " + N(totals[3]), 8);
