@@ -1,0 +1,31 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+
+namespace OBSAFEN.Tests
+{
+    static class TestFiles
+    {
+        public static string Temp(string extension)
+        {
+            return Path.Combine(Path.GetTempPath(), "f8949-" + Guid.NewGuid().ToString("N") + extension);
+        }
+
+        public static Trade Trade(string acquired, string sold, decimal proceeds, decimal basis, string source = "1099-B", string basisReported = "Yes", string asset = "Stock")
+        {
+            return new Trade { Description = "Lot " + acquired + " " + sold, DateAcquired = acquired, DateSold = sold, Proceeds = proceeds, CostBasis = basis, ReportingSource = source, BasisReported = basisReported, AssetType = asset };
+        }
+
+        /// <summary>The text of a PDF as poppler's pdftotext reads it, in page order.</summary>
+        public static string PdfText(string path)
+        {
+            var info = new ProcessStartInfo("pdftotext", "-layout \"" + path + "\" -") { UseShellExecute = false, RedirectStandardOutput = true };
+            using (var p = Process.Start(info))
+            {
+                string text = p.StandardOutput.ReadToEnd();
+                p.WaitForExit();
+                return text;
+            }
+        }
+    }
+}
