@@ -4,8 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Xml.Serialization;
-using PdfSharp.Pdf;
-using PdfSharp.Pdf.IO;
 using Xunit;
 
 namespace OBSAFEN.Tests
@@ -95,16 +93,10 @@ namespace OBSAFEN.Tests
             var project = new ProjectFile { TaxpayerName = "Pat Example", TaxYear = 2026 };
             for (int i = 1; i <= 14; i++) { var t = TestFiles.Trade("2026-01-02", "2026-03-04", 100m + i, 100m); t.Description = "Short lot " + i; project.Transactions.Add(t); }
             project.Transactions.Add(TestFiles.Trade("2020-01-02", "2026-03-04", 500m, 800m));
-            string path = TestFiles.Temp(".pdf");
-            WorkpaperPdf.Save(path, project);
-            string raw = File.ReadAllText(path);
-            string text = TestFiles.PdfText(path);
-            int pages;
-            using (var doc = PdfReader.Open(path, PdfDocumentOpenMode.Import)) pages = doc.PageCount;
-            File.Delete(path);
+            string raw;
+            var sheets = TestFiles.SavedPdfPages(path => WorkpaperPdf.Save(path, project), out raw);
 
-            Assert.Equal(4, pages);
-            var sheets = text.Split('\f');
+            Assert.Equal(4, sheets.Length);
             Assert.Contains("Page 1 of 2 for Box A", sheets[0]);
             Assert.Contains("Short lot 13", sheets[0]);
             Assert.DoesNotContain("Short lot 14", sheets[0]);

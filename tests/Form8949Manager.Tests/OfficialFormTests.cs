@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using PdfSharp.Pdf;
-using PdfSharp.Pdf.IO;
 using Xunit;
 
 namespace OBSAFEN.Tests
@@ -43,16 +41,11 @@ namespace OBSAFEN.Tests
             var wash = TestFiles.Trade("2020-01-02", "2025-03-04", 1000m, 1200m, "1099-B", "No");
             wash.AdjustmentCodes = "W"; wash.AdjustmentAmount = 150m;
             project.Transactions.Add(wash);
-            string path = TestFiles.Temp(".pdf");
-            OfficialStylePdf.Save(path, project);
-            string text = TestFiles.PdfText(path);
-            int pages;
-            using (var doc = PdfReader.Open(path, PdfDocumentOpenMode.Import)) pages = doc.PageCount;
-            File.Delete(path);
+            string raw;
+            var sheets = TestFiles.SavedPdfPages(path => OfficialStylePdf.Save(path, project), out raw);
 
-            Assert.Equal(3, pages);
-            var sheets = text.Split('\f');
-            Assert.All(sheets.Take(3), s => Assert.Contains("123-45-6789", s));
+            Assert.Equal(3, sheets.Length);
+            Assert.All(sheets, s => Assert.Contains("123-45-6789", s));
             Assert.Contains("Short lot 11", sheets[0]);
             Assert.DoesNotContain("Short lot 12", sheets[0]);
             Assert.Contains("Short lot 12", sheets[1]);

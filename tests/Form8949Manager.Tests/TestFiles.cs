@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 
 namespace OBSAFEN.Tests
 {
@@ -16,15 +17,19 @@ namespace OBSAFEN.Tests
             return new Trade { Description = "Lot " + acquired + " " + sold, DateAcquired = acquired, DateSold = sold, Proceeds = proceeds, CostBasis = basis, ReportingSource = source, BasisReported = basisReported, AssetType = asset };
         }
 
-        /// <summary>The text of a PDF as poppler's pdftotext reads it, in page order.</summary>
-        public static string PdfText(string path)
+        /// <summary>Saves a PDF through the given writer and returns the text of each page, as poppler's pdftotext reads it.</summary>
+        public static string[] SavedPdfPages(Action<string> save, out string raw)
         {
+            string path = Temp(".pdf");
+            save(path);
+            raw = File.ReadAllText(path);
             var info = new ProcessStartInfo("pdftotext", "-layout \"" + path + "\" -") { UseShellExecute = false, RedirectStandardOutput = true };
             using (var p = Process.Start(info))
             {
                 string text = p.StandardOutput.ReadToEnd();
                 p.WaitForExit();
-                return text;
+                File.Delete(path);
+                return text.Split('\f').Take(text.Split('\f').Length - 1).ToArray();
             }
         }
     }
