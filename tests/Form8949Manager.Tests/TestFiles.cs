@@ -29,7 +29,8 @@ namespace OBSAFEN.Tests
                 string text = p.StandardOutput.ReadToEnd();
                 p.WaitForExit();
                 File.Delete(path);
-                return text.Split('\f').Take(text.Split('\f').Length - 1).ToArray();
+                string[] pages = text.Split('\f');
+                return pages.Take(pages.Length - 1).ToArray();
             }
         }
     }
