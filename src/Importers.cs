@@ -32,7 +32,7 @@ namespace OBSAFEN
             val = Clean(val).Replace("$", "").Replace(",", "");
             if (val == "") return 0m;
             decimal d;
-            if (decimal.TryParse(val, NumberStyles.Number, CultureInfo.InvariantCulture, out d)) return d;
+            if (decimal.TryParse(val, NumberStyles.Number | NumberStyles.AllowExponent, CultureInfo.InvariantCulture, out d)) return d;
             if (val.StartsWith("(") && val.EndsWith(")") && decimal.TryParse(val.Substring(1, val.Length - 2), NumberStyles.Number, CultureInfo.InvariantCulture, out d)) return -d;
             throw new FormatException("Row " + row + ", " + col + ": invalid number '" + val + "'.");
         }

@@ -96,7 +96,7 @@ namespace OBSAFEN.Tests
         }
 
         [Fact]
-        public void XlsxImportReadsSharedAndInlineStringsAndSerialDates()
+        public void XlsxImportReadsSharedAndInlineStringsSerialDatesAndExponents()
         {
             const string ns = "xmlns=\"http://schemas.openxmlformats.org/spreadsheetml/2006/main\"";
             var header = new StringBuilder("<row r=\"1\">");
@@ -105,7 +105,7 @@ namespace OBSAFEN.Tests
             header.Append("</row>");
             string sheet = "<worksheet " + ns + "><sheetData>" + header +
                 "<row r=\"2\"><c r=\"A2\" t=\"inlineStr\"><is><t>Inline </t><r><t>text</t></r></is></c><c r=\"B2\"><v>45658</v></c>" +
-                "<c r=\"C2\" t=\"s\"><v>14</v></c><c r=\"D2\"><v>12.5</v></c><c r=\"M2\" t=\"s\"><v>99</v></c><c r=\"Z2\"><v>ignored</v></c></row></sheetData></worksheet>";
+                "<c r=\"C2\" t=\"s\"><v>14</v></c><c r=\"D2\"><v>12.5</v></c><c r=\"L2\"><v>1.5E-05</v></c><c r=\"M2\" t=\"s\"><v>99</v></c><c r=\"Z2\"><v>ignored</v></c></row></sheetData></worksheet>";
             string strings = "<sst " + ns + ">" + string.Concat(Importers.Headers.Select(h => "<si><t>" + h + "</t></si>")) + "<si><r><t>2025-</t></r><r><t>03-04</t></r></si></sst>";
             string path = TestFiles.Temp(".xlsx");
             using (var zip = ZipFile.Open(path, ZipArchiveMode.Create))
@@ -120,6 +120,7 @@ namespace OBSAFEN.Tests
             Assert.Equal("2025-01-01", t.DateAcquired);
             Assert.Equal("2025-03-04", t.DateSold);
             Assert.Equal(12.5m, t.Proceeds);
+            Assert.Equal(0.000015m, t.Quantity);
             Assert.Equal("99", t.ReferenceID);
         }
     }
