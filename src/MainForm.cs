@@ -44,11 +44,12 @@ namespace OBSAFEN {
             BackColor = Color.White; Font = new Font("Segoe UI", 9.5f);
             BuildLayout(); SyncProject();
             // 60000 ms gives one recovery snapshot per minute.
-            saveTimer = new System.Windows.Forms.Timer(); saveTimer.Interval = 60000; saveTimer.Tick += delegate { SaveRecovery(); }; saveTimer.Start();
+            saveTimer = new System.Windows.Forms.Timer(); saveTimer.Interval = 60000; saveTimer.Tick += delegate { SaveRecovery(); };
             FormClosing += delegate { SaveRecovery(); };
             // The recovery prompt waits for Shown so the message box appears over the visible main
-            // window rather than before it.
-            Shown += delegate { OfferRecovery(); };
+            // window rather than before it. The snapshot timer starts once it is answered, so a tick
+            // cannot replace or delete the snapshot being offered.
+            Shown += delegate { OfferRecovery(); saveTimer.Start(); };
         }
 
         Button ButtonOf(string text, int width, EventHandler action, bool dark) {
