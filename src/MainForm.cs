@@ -117,7 +117,7 @@ namespace OBSAFEN {
             var s = new Label { Text=subCaption, Location=new Point(14,80), Size=new Size(230,21), Font=new Font("Segoe UI",8f), ForeColor=Color.FromArgb(85,111,137) }; box.Controls.Add(s);
             // Labels keep at least 80 px. The value font drops to 16 pt below 230 px, so a 200 px
             // card gives 178 px labels in 16 pt.
-            box.Resize += delegate { int w=Math.Max(80,box.ClientSize.Width-22); v.Width=w; c.Width=w; s.Width=w; v.Font=new Font("Segoe UI",box.ClientSize.Width<230?16f:19f,FontStyle.Bold); }; return box;
+            box.Resize += delegate { int w=Math.Max(80,box.ClientSize.Width-22); v.Width=w; c.Width=w; s.Width=w; var oldFont=v.Font; v.Font=new Font("Segoe UI",box.ClientSize.Width<230?16f:19f,FontStyle.Bold); oldFont.Dispose(); }; return box;
         }
 
         void BuildDashboard() {
