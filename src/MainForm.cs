@@ -265,7 +265,7 @@ namespace OBSAFEN {
         /// The default file name uses the tax year, for example CapitalGains_2025.xml. It uses the
         /// current file name once the project has been saved.
         /// </summary>
-        bool SaveProject(){using(var d=new SaveFileDialog{Title="Save capital gains project",Filter="Form 8949 Project (*.xml)|*.xml",DefaultExt="xml",FileName=string.IsNullOrWhiteSpace(activeFile)?"CapitalGains_"+project.TaxYear+".xml":Path.GetFileName(activeFile)}){if(d.ShowDialog()!=DialogResult.OK)return false;activeFile=d.FileName;try{SaveTo(activeFile);RefreshDashboard();return true;}catch(Exception ex){MessageBox.Show(ex.Message,"Save failed");return false;}}}
+        bool SaveProject(){using(var d=new SaveFileDialog{Title="Save capital gains project",Filter="Form 8949 Project (*.xml)|*.xml",DefaultExt="xml",FileName=string.IsNullOrWhiteSpace(activeFile)?"CapitalGains_"+project.TaxYear+".xml":Path.GetFileName(activeFile)}){if(d.ShowDialog()!=DialogResult.OK)return false;try{SaveTo(d.FileName);activeFile=d.FileName;RefreshDashboard();return true;}catch(Exception ex){MessageBox.Show(ex.Message,"Save failed");return false;}}}
         void SaveTo(string path){using(var f=File.Create(path))new XmlSerializer(typeof(ProjectFile)).Serialize(f,Capture());}
         /// <summary>
         /// The year is checked before the project is replaced, so a rejected or unreadable file
