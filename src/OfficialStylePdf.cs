@@ -19,8 +19,6 @@ namespace OBSAFEN
         {
             if (Type.GetType("Mono.Runtime") != null) PdfSharp.Fonts.GlobalFontSettings.FontResolver = new LiberationFontResolver();
         }
-        static readonly string[] ShortBoxes = new string[] { "A", "B", "C", "G", "H", "I" };
-        static readonly string[] LongBoxes = new string[] { "D", "E", "F", "J", "K", "L" };
         /// <summary>
         /// Each page carries at most 11 rows, so 25 trades in one box print on three pages (11, 11,
         /// 3).
@@ -65,8 +63,7 @@ namespace OBSAFEN
 
         static void MoneyCell(XGraphics gfx, decimal amount, double left, double right, double top)
         {
-            string value = amount.ToString("#,##0.00;(#,##0.00);0.00", CultureInfo.InvariantCulture);
-            Cell(gfx, value, left, top, right - left, 12, 7.25, true, false);
+            Cell(gfx, Num(amount), left, top, right - left, 12, 7.25, true);
         }
 
         static void Mark(XGraphics gfx, double x, double y)
@@ -95,7 +92,7 @@ namespace OBSAFEN
 
         static void Stamp(PdfPage page, ProjectFile project, string box, List<Trade> trades)
         {
-            bool shortTerm = ShortBoxes.Contains(box);
+            bool shortTerm = TaxRules.ShortBoxes.Contains(box);
             using (XGraphics gfx = XGraphics.FromPdfPage(page))
             {
                 // The long-term page layout sits 36 points higher than the short-term one.
@@ -103,7 +100,7 @@ namespace OBSAFEN
                 // Header fields remain inside the official taxpayer-name and
                 // identifying-number boxes even at the largest permitted font.
                 Cell(gfx, project.TaxpayerName, 36, 94 + y0, 330.4, 14, 9.25, false); Cell(gfx, project.TaxpayerTIN, 368.2, 94 + y0, 207.8, 14, 9.25, false);
-                int order = Array.IndexOf(shortTerm ? ShortBoxes : LongBoxes, box);
+                int order = Array.IndexOf(shortTerm ? TaxRules.ShortBoxes : TaxRules.LongBoxes, box);
                 if (order < 0) throw new InvalidOperationException("Unknown Form 8949 box " + box);
                 // Checkboxes are 12 points apart. Box E is at index 1, so it is marked at 217.75 +
                 // 12 = 229.75.
@@ -141,8 +138,8 @@ namespace OBSAFEN
         {
             if (p.TaxYear != 2025)
                 throw new InvalidOperationException("Official IRS 2025 pages are only available for tax year 2025. Use provisional workpapers for 2026.");
-            string template = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "assets", "IRS_Form8949_2025_Blank.pdf");
-            if (!System.IO.File.Exists(template))
+            string template = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "assets", "IRS_Form8949_2025_Blank.pdf");
+            if (!File.Exists(template))
                 throw new FileNotFoundException("The bundled original 2025 IRS Form 8949 template is missing. Re-extract the full v1.5 project ZIP and rebuild.", template);
             // Pages can only be copied into another document from a file opened in Import mode.
             using (PdfDocument source = PdfReader.Open(template, PdfDocumentOpenMode.Import))
@@ -163,7 +160,7 @@ namespace OBSAFEN
                         {
                             // The template's page 0 is the short-term part and page 1 the
                             // long-term part.
-                            int sourcePage = ShortBoxes.Contains(box) ? 0 : 1;
+                            int sourcePage = TaxRules.ShortBoxes.Contains(box) ? 0 : 1;
                             PdfPage page = outDoc.AddPage(source.Pages[sourcePage]);
                             Stamp(page, p, box, items.Skip(start).Take(RowsPerPage).ToList());
                         }

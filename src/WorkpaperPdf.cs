@@ -92,7 +92,7 @@ namespace OBSAFEN {
             sb.Append("0 0 0 rg\n");
             Txt(sb, 40, 724, "FORM 8949 SUPPORTING WORKPAPER - NOT AN IRS FILING FORM", 10, true);
             Txt(sb, 40, 708, "Tax year: " + project.TaxYear + "    Category: Box " + box + "  (" +
-                (new[] {"A", "B", "C", "G", "H", "I"}.Contains(box) ? "SHORT" : "LONG") + " TERM)", 10, true);
+                (TaxRules.ShortBoxes.Contains(box) ? "SHORT" : "LONG") + " TERM)", 10, true);
             Txt(sb, 40, 692, "Taxpayer: " + Clip(project.TaxpayerName, 68), 9);
             Txt(sb, 40, 678, "TIN: " + (string.IsNullOrWhiteSpace(project.TaxpayerTIN) ? "(not supplied)" : project.TaxpayerTIN) +
                 "     Page " + page + " of " + total + " for Box " + box, 9);
