@@ -58,7 +58,7 @@ namespace OBSAFEN {
         }
 
         Label LabelOf(string text, int size, bool bold, Color color, int height) { return new Label { Text = text, Font=new Font("Segoe UI", size, bold?FontStyle.Bold:FontStyle.Regular), ForeColor=color, AutoSize=false, Height=height, Dock=DockStyle.Top, Padding=new Padding(0,0,0,0) }; }
-        Panel MakePage() { var p = new Panel { Dock=DockStyle.Fill, AutoScroll=true, BackColor=Color.White, Padding=new Padding(20) }; return p; }
+        Panel MakePage() { return new Panel { Dock=DockStyle.Fill, AutoScroll=true, BackColor=Color.White, Padding=new Padding(20) }; }
 
         void BuildLayout() {
             SuspendLayout();
@@ -78,7 +78,7 @@ namespace OBSAFEN {
             var help = new Panel { Dock=DockStyle.Fill, BackColor=Color.FromArgb(215,234,252), Margin=Padding.Empty }; left.Controls.Add(help,0,1);
             help.Controls.Add(new Label { Text="HELP & INFORMATION", Location=new Point(17,12), Width=195, Height=22, ForeColor=blue, Font=new Font("Segoe UI", 9f, FontStyle.Bold) });
             var aboutButton = ButtonOf("ⓘ   About & Help", 190, delegate { ShowAbout(); }, false); aboutButton.Location=new Point(16,39); aboutButton.Height=42; aboutButton.BackColor=Color.White; aboutButton.Font=new Font("Segoe UI", 10f, FontStyle.Bold); aboutButton.FlatAppearance.BorderColor=Color.FromArgb(52,126,200); aboutButton.FlatAppearance.BorderSize=1; aboutButton.TextAlign=ContentAlignment.MiddleCenter; help.Controls.Add(aboutButton);
-            var supportButton = ButtonOf("Register Software", 190, delegate { ShowRegistration(); }, true); supportButton.Location=new Point(16,87); supportButton.Height=43; supportButton.BackColor=blue; supportButton.ForeColor=Color.White; supportButton.Font=new Font("Segoe UI", 10f, FontStyle.Bold); help.Controls.Add(supportButton);
+            var registerButton = ButtonOf("Register Software", 190, delegate { ShowRegistration(); }, true); registerButton.Location=new Point(16,87); registerButton.Height=43; registerButton.BackColor=blue; registerButton.ForeColor=Color.White; registerButton.Font=new Font("Segoe UI", 10f, FontStyle.Bold); help.Controls.Add(registerButton);
             help.Controls.Add(new Label { Text="Passcode activation  •  LANRERIA Incorporated", Location=new Point(17,145), Width=205, Height=32, ForeColor=Color.FromArgb(69,96,125), Font=new Font("Segoe UI",8f) });
             nav = new FlowLayoutPanel { Dock=DockStyle.Fill, FlowDirection=FlowDirection.TopDown, WrapContents=false, AutoScroll=true, Padding=new Padding(8,16,8,8), Margin=Padding.Empty }; left.Controls.Add(nav,0,0);
             nav.Controls.Add(new Label { Text="WORKSPACE", ForeColor=blue, Font=new Font("Segoe UI",9f,FontStyle.Bold), Width=198, Height=30 });
@@ -254,7 +254,7 @@ namespace OBSAFEN {
         /// Indices are removed from highest to lowest so each RemoveAt leaves the positions of the
         /// rows still to be deleted unchanged.
         /// </summary>
-        void DeleteSelected(){if(grid.SelectedRows.Count==0)return;if(MessageBox.Show("Delete selected transaction rows?","Confirm deletion",MessageBoxButtons.YesNo)!=DialogResult.Yes)return;var ids=grid.SelectedRows.Cast<DataGridViewRow>().Select(r=>r.Index).OrderByDescending(x=>x).ToList();foreach(var i in ids)if(i>=0&&i<trades.Count)trades.RemoveAt(i);project.Transactions=trades.ToList();RefreshAll();}
+        void DeleteSelected(){if(grid.SelectedRows.Count==0)return;if(MessageBox.Show("Delete selected transaction rows?","Confirm deletion",MessageBoxButtons.YesNo)!=DialogResult.Yes)return;var indices=grid.SelectedRows.Cast<DataGridViewRow>().Select(r=>r.Index).OrderByDescending(x=>x).ToList();foreach(var i in indices)if(i>=0&&i<trades.Count)trades.RemoveAt(i);project.Transactions=trades.ToList();RefreshAll();}
         /// <summary>
         /// EndEdit commits a cell that is still being edited, so a value typed but not yet
         /// confirmed is included in the snapshot. Save, CSV export, PDF export and recovery all
@@ -284,8 +284,8 @@ namespace OBSAFEN {
         /// Process.Start opens the workbook with its associated program. If that fails, the path is
         /// shown so it can be opened by hand.
         /// </summary>
-        void OpenTemplate(){var url=Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"assets","Form8949_Standard_Import_Template.xlsx");if(!File.Exists(url)){MessageBox.Show("Template not found in assets directory. Re-extract the complete project.");return;}try{Process.Start(url);}catch{MessageBox.Show("Template: "+url+"\nOpen it in Microsoft Excel or a spreadsheet program.");}}
-        void OpenSampleWorkbook(){var url=Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"assets","Form8949_Sample_2025_Transactions.xlsx");if(!File.Exists(url)){MessageBox.Show("The filled demonstration workbook was not found in the assets folder.");return;}try{Process.Start(url);}catch{MessageBox.Show("Sample file: "+url);}}
+        void OpenTemplate(){var path=Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"assets","Form8949_Standard_Import_Template.xlsx");if(!File.Exists(path)){MessageBox.Show("Template not found in assets directory. Re-extract the complete project.");return;}try{Process.Start(path);}catch{MessageBox.Show("Template: "+path+"\nOpen it in Microsoft Excel or a spreadsheet program.");}}
+        void OpenSampleWorkbook(){var path=Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"assets","Form8949_Sample_2025_Transactions.xlsx");if(!File.Exists(path)){MessageBox.Show("The filled demonstration workbook was not found in the assets folder.");return;}try{Process.Start(path);}catch{MessageBox.Show("Sample file: "+path);}}
         void ExportCsv(){using(var d=new SaveFileDialog{Filter="CSV (*.csv)|*.csv",FileName="Form8949_Transactions_"+project.TaxYear+".csv"}){if(d.ShowDialog()==DialogResult.OK){try{Importers.WriteCsv(d.FileName,Capture().Transactions);MessageBox.Show("Exported standard CSV transactions.");}catch(Exception ex){MessageBox.Show(ex.Message);}}}}
         /// <summary>
         /// Capture runs first so the checks see the latest grid edits. Blank Reference IDs are
@@ -305,7 +305,7 @@ namespace OBSAFEN {
         /// year combo is set inside updating so its handler does not fire while rows are being
         /// replaced.
         /// </summary>
-        void LoadExample(){if(trades.Count>0&&MessageBox.Show("Replace existing trades with FICTIONAL 2025 demonstration data?","Load demo data",MessageBoxButtons.YesNo)!=DialogResult.Yes)return;var url=Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"assets","Form8949_Sample_2025_Transactions.xlsx");if(!File.Exists(url)){MessageBox.Show("The filled sample workbook is missing in the assets folder.");return;}try{var imported=Importers.Read(url);var errors=new List<string>();int row=2;foreach(var t in imported)errors.AddRange(TaxRules.Validate(t,row++,2025));if(errors.Count>0)throw new Exception(string.Join("\r\n",errors.Take(12)));trades.Clear();project.TaxYear=2025;updating=true;yearSelect.SelectedItem="2025";updating=false;foreach(var t in imported)trades.Add(t);project.Transactions=trades.ToList();RefreshAll();ShowPage("Transactions");}catch(Exception ex){MessageBox.Show("Unable to load demo: "+ex.Message,"Sample import failed");}}
+        void LoadExample(){if(trades.Count>0&&MessageBox.Show("Replace existing trades with FICTIONAL 2025 demonstration data?","Load demo data",MessageBoxButtons.YesNo)!=DialogResult.Yes)return;var path=Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"assets","Form8949_Sample_2025_Transactions.xlsx");if(!File.Exists(path)){MessageBox.Show("The filled sample workbook is missing in the assets folder.");return;}try{var imported=Importers.Read(path);var errors=new List<string>();int row=2;foreach(var t in imported)errors.AddRange(TaxRules.Validate(t,row++,2025));if(errors.Count>0)throw new Exception(string.Join("\r\n",errors.Take(12)));trades.Clear();project.TaxYear=2025;updating=true;yearSelect.SelectedItem="2025";updating=false;foreach(var t in imported)trades.Add(t);project.Transactions=trades.ToList();RefreshAll();ShowPage("Transactions");}catch(Exception ex){MessageBox.Show("Unable to load demo: "+ex.Message,"Sample import failed");}}
         /// <summary>
         /// A snapshot under 80 bytes is treated as absent. Choosing No deletes it, so it is not
         /// offered again. Only years 2025 and 2026 are restored, and any read or parse error is
