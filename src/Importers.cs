@@ -66,7 +66,7 @@ namespace OBSAFEN
             return rows;
         }
         private static string ZipText(ZipArchive zip, string path) { var e = zip.GetEntry(path); if (e == null) return null; using (var r = new StreamReader(e.Open())) return r.ReadToEnd(); }
-        private static int ColumnNumber(string refVal) { int n = 0; string letters = refVal.ToUpperInvariant(); foreach (char c in letters) { if (c < 'A' || c > 'Z') break; n = n * 26 + (c - 'A' + 1); } return n - 1; }
+        private static int ColumnNumber(string cellRef) { int n = 0; foreach (char c in cellRef.ToUpperInvariant()) { if (c < 'A' || c > 'Z') break; n = n * 26 + (c - 'A' + 1); } return n - 1; }
         public static List<List<string>> ReadXlsx(string path)
         {
             var rows = new List<List<string>>();

@@ -102,7 +102,7 @@ namespace OBSAFEN
         {
             string term = Term(t);
             if (term == "?") return "?";
-            bool lng = term == "Long";
+            bool longTerm = term == "Long";
             // Either the asset type or a 1099-DA source makes the trade digital.
             bool digital = (t.AssetType ?? "").Equals("Digital Asset", StringComparison.OrdinalIgnoreCase) || (t.ReportingSource ?? "").Equals("1099-DA", StringComparison.OrdinalIgnoreCase);
             bool basis = (t.BasisReported ?? "").Equals("Yes", StringComparison.OrdinalIgnoreCase);
@@ -111,22 +111,22 @@ namespace OBSAFEN
             {
                 if ((t.ReportingSource ?? "").Equals("1099-DA", StringComparison.OrdinalIgnoreCase))
                 {
-                    if (!lng) return basis ? "G" : "H";
+                    if (!longTerm) return basis ? "G" : "H";
                     return basis ? "J" : "K";
                 }
-                return lng ? "L" : "I";
+                return longTerm ? "L" : "I";
             }
 
             // Source matching is case-insensitive here. 1099-S, None and any other value fall
             // through to C or F.
             if ((t.ReportingSource ?? "").Equals("1099-B", StringComparison.OrdinalIgnoreCase))
             {
-                if (!lng) return basis ? "A" : "B";
+                if (!longTerm) return basis ? "A" : "B";
                 return basis ? "D" : "E";
             }
 
             // 1099-S/None workpapers. For 2025, no basis reported is IRS box C/F.
-            return lng ? "F" : "C";
+            return longTerm ? "F" : "C";
         }
 
         /// <summary>
