@@ -1,8 +1,5 @@
 using System;
-using System.Xml.Serialization;
 using System.Windows.Forms;
-using PdfSharp.Drawing;
-using PdfSharp.Pdf;
 
 namespace OBSAFEN
 {
